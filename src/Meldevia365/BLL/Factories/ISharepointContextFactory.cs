@@ -1,0 +1,7 @@
+namespace Meldevia365.BLL.Factories
+{
+    public interface ISharepointContextFactory
+    {
+        string GetSpHostUrl();
+    }
+}

@@ -1,0 +1,7 @@
+namespace Meldevia365.BLL.Managers
+{
+    public enum CacheDuration
+    {
+        Long
+    }
+}

@@ -1,0 +1,6 @@
+namespace Meldevia365.BLL.Managers
+{
+    public interface IAppSettingsManager
+    {
+    }
+}

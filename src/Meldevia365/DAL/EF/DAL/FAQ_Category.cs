@@ -1,0 +1,27 @@
+using System;
+using System.Collections.Generic;
+
+namespace Meldevia365.DAL.EF.DAL
+{
+    public class FAQ_Category
+    {
+        public FAQ_Category()
+        {
+            FAQ_Question = new HashSet<FAQ_Question>();
+        }
+
+        public Guid Id { get; set; }
+
+        public bool IsRoot { get; set; }
+
+        public string PictureUrl { get; set; }
+
+        public string Title { get; set; }
+
+        public int Order { get; set; }
+
+        public virtual FAQ_Set FAQ_Set { get; set; }
+
+        public virtual ICollection<FAQ_Question> FAQ_Question { get; set; }
+    }
+}

@@ -1,0 +1,15 @@
+namespace Meldevia365.DAL.EF.DAL
+{
+    public class Principal
+    {
+        public int PrincipalID { get; set; }
+
+        public int Type { get; set; }
+
+        public string DisplayName { get; set; }
+
+        public string LoginName { get; set; }
+
+        public string Email { get; set; }
+    }
+}
