@@ -99,6 +99,9 @@ namespace FAQ.Tests
         {
             var view = new ViewDto { WebpartId = "wp3", FaqSet = NewSet("Team", false, "Q") };
             _faq.AddOrUpdateView(view);
+            ViewDto before = _faq.GetView("wp3");
+            Assert.False(before.UseGlobalSet);
+            Assert.False(before.FaqSet.IsGlobal);
 
             _faq.SetFAQSetAsGlobal(view.FaqSet.Id);
 

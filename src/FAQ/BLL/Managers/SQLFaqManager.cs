@@ -64,6 +64,7 @@ namespace FAQ.BLL.Managers
             foreach (FAQ_View view in _unitOfWork.GetRepository<FAQ_View>().Query().Where(v => v.FAQ_Set.Id == id))
             {
                 view.UseGlobalSet = true;
+                _cacheManager.Remove(ViewCacheKey + view.WebpartId);
             }
             _unitOfWork.SaveChanges();
         }
