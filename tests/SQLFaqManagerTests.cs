@@ -61,13 +61,14 @@ namespace FAQ.Tests
             SetDto model = NewSet("HR", false, "How many days?", "Who approves?");
             Guid unknownId = Guid.NewGuid();
             model.Id = unknownId;
+            model.Categories.Add(new CategoryDto { Title = "Pay", Questions = new List<QuestionDto>() });
 
             _faq.AddOrUpdateSet(model);
 
             Assert.NotEqual(unknownId, model.Id);
             SetDto set = Open().GetSets(false).Single();
             Assert.Equal(model.Id, set.Id);
-            Assert.Equal(new[] { "root", "Leave" }, set.Categories.Select(c => c.Title));
+            Assert.Equal(new[] { "root", "Leave", "Pay" }, set.Categories.Select(c => c.Title));
             Assert.True(set.Categories[0].IsRoot);
             Assert.Equal(new[] { "How many days?", "Who approves?" }, set.Categories[1].Questions.Select(q => q.Question));
             Assert.Equal("red", set.Categories[1].Questions[0].ModernIcon.Color);

@@ -138,9 +138,7 @@ namespace FAQ.BLL.Managers
                 }
                 else
                 {
-                    CategoryDto temp = model.Categories[0];
-                    model.Categories.Add(temp);
-                    model.Categories[0] = rootCategory;
+                    model.Categories.Insert(0, rootCategory);
                 }
             }
 
