@@ -96,10 +96,8 @@ namespace FAQ.BLL.Managers
 
         private void AddNewSet(SetDto model)
         {
-            FAQ_Set dbModel = null;
-
             model.Id = Guid.NewGuid();
-            dbModel = new FAQ_Set
+            FAQ_Set dbModel = new FAQ_Set
             {
                 Id = model.Id,
                 IsGlobal = model.IsGlobal,
