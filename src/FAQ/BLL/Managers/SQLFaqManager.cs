@@ -130,14 +130,7 @@ namespace FAQ.BLL.Managers
                     Questions = new List<QuestionDto>(),
                     Id = Guid.NewGuid()
                 };
-                if (model.Categories.Count == 0)
-                {
-                    model.Categories.Add(rootCategory);
-                }
-                else
-                {
-                    model.Categories.Insert(0, rootCategory);
-                }
+                model.Categories.Insert(0, rootCategory);
             }
 
             return model.Categories.Select(x => new FAQ_Category
