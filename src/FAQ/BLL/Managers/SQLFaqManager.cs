@@ -117,10 +117,9 @@ namespace FAQ.BLL.Managers
         private IEnumerable<FAQ_Category> GenerateCategoryList(SetDto model, FAQ_Set dbSet)
         {
             int rootIndex = model.Categories.FindIndex(x => x.IsRoot);
-            CategoryDto rootCategory = null;
             if (rootIndex == -1)
             {
-                rootCategory = new CategoryDto
+                CategoryDto rootCategory = new CategoryDto
                 {
                     IsRoot = true,
                     Title = "root",
